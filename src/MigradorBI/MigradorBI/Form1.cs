@@ -129,6 +129,7 @@ namespace Solsazo
                     {
                         con = new SqlConnection();
                         con.ConnectionString = urlname;
+                        MisFunciones.Conexion = con;
                     }
                 }
             }
