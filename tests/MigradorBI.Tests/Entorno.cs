@@ -40,14 +40,14 @@ namespace MigradorBI.Tests
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n  <add key=\"conexion\" value=\"" + cadena + "\" />\n</configuration>\n");
         }
 
-        //crea Form1 y corre la accion en un hilo STA con fechas dd/MM/yyyy; cierra cada MessageBox y devuelve sus textos
-                public static List<string> ConForm1(Action<Form1> accion)
+        //crea Form1 y corre la accion en un hilo STA en una cultura que escribe el mes primero; cierra cada MessageBox y devuelve sus textos
+        public static List<string> ConForm1(Action<Form1> accion)
         {
             List<string> mensajes = new List<string>();
             Exception error = null;
             Thread hilo = new Thread(() =>
             {
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("es-PY");
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
                 try
                 {
                     using (Form1 form = new Form1())

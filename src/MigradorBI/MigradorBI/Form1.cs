@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Xml;
 using System.Data.SqlClient;
+using System.Globalization;
 
 
 namespace Solsazo
@@ -154,20 +155,20 @@ namespace Solsazo
             DateTime _fechayearaus;
             DateTime fecha = DateTime.Today;
             _anioac = DateTime.Today.Year.ToString();//año actual
-            _fechanow = (DateTime.Today.ToShortDateString());//fecha actual en formato string
+            _fechanow = (DateTime.Today.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));//fecha actual en formato string
             _fechayearaus = DateTime.Today.AddMonths(-1);//fecha del mes anterior
             _mesante = (DateTime.Today.AddMonths(-1)).Month;//mes anterior
             _anioante = (DateTime.Today.AddYears(-1)).Year;//año anterior
             if (_mesante == 12)
             {
                 fecha = new DateTime(_fechayearaus.Year, 12, 1);
-                _fechante = (fecha.ToShortDateString());
+                _fechante = (fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
             }
             else
             {
                 fecha = new DateTime(_fechayearaus.Year, _fechayearaus.Month + 1, 1);
                 fecha = fecha.AddDays(-1);
-                _fechante = (fecha.ToShortDateString());//ultimo dia del mes anterior
+                _fechante = (fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));//ultimo dia del mes anterior
             }
 
 
@@ -1719,6 +1720,7 @@ namespace Solsazo
 
         private void timer1_Tick(object sender, EventArgs e)
         {
+            timer1.Stop();
             ConectarABaseDeDatos();
             EliminaAnterior();
             if (InsertaDatos())
