@@ -114,22 +114,22 @@ namespace Solsazo
                 archivoXml.XmlResolver = null;
                 archivoXml.Load(path);
 
-                XmlNodeList parentListLogo = archivoXml.GetElementsByTagName("configuration");
-                XmlNodeList list1 = ((XmlElement)parentListLogo[0]).GetElementsByTagName("Usuario");
-                XmlNodeList listdos = ((XmlElement)parentListLogo[0]).GetElementsByTagName("Conect");
-                XmlNodeList listconf = ((XmlElement)parentListLogo[0]).GetElementsByTagName("add");
+                XmlNodeList parentListConfiguracion = archivoXml.GetElementsByTagName("configuration");
+                XmlNodeList listUsuario = ((XmlElement)parentListConfiguracion[0]).GetElementsByTagName("Usuario");
+                XmlNodeList listConect = ((XmlElement)parentListConfiguracion[0]).GetElementsByTagName("Conect");
+                XmlNodeList listconf = ((XmlElement)parentListConfiguracion[0]).GetElementsByTagName("add");
 
                 foreach (XmlElement elemento in listconf)
                 {
-                    string urlname = elemento.GetAttribute("value");
-                    if (urlname == "")
+                    string cadenaConexion = elemento.GetAttribute("value");
+                    if (cadenaConexion == "")
                     {
                         MessageBox.Show("-> No se encontró la cadena de conexión", "Error al conectar con BD");
                     }
                     else
                     {
                         con = new SqlConnection();
-                        con.ConnectionString = urlname;
+                        con.ConnectionString = cadenaConexion;
                         MisFunciones.Conexion = con;
                     }
                 }
