@@ -152,21 +152,21 @@ namespace Solsazo
             int _mesante;
             string _fechante;
             int _anioante;
-            DateTime _fechayearaus;
+            DateTime _fechamesante;
             DateTime fecha = DateTime.Today;
             _anioac = DateTime.Today.Year.ToString();//año actual
             _fechanow = (DateTime.Today.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));//fecha actual en formato string
-            _fechayearaus = DateTime.Today.AddMonths(-1);//fecha del mes anterior
+            _fechamesante = DateTime.Today.AddMonths(-1);//fecha del mes anterior
             _mesante = (DateTime.Today.AddMonths(-1)).Month;//mes anterior
             _anioante = (DateTime.Today.AddYears(-1)).Year;//año anterior
             if (_mesante == 12)
             {
-                fecha = new DateTime(_fechayearaus.Year, 12, 1);
+                fecha = new DateTime(_fechamesante.Year, 12, 1);
                 _fechante = (fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
             }
             else
             {
-                fecha = new DateTime(_fechayearaus.Year, _fechayearaus.Month + 1, 1);
+                fecha = new DateTime(_fechamesante.Year, _fechamesante.Month + 1, 1);
                 fecha = fecha.AddDays(-1);
                 _fechante = (fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));//ultimo dia del mes anterior
             }
